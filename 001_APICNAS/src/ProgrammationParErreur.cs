@@ -532,6 +532,17 @@ namespace APICNAS
 			}
 		}
 	
+		/// Ouvre une session sur la carte du type demandé, présente dans son lecteur.
+		/// <returns>La session ouverte ; en cas d'échec, une <c>APICNASException</c> est levée.</returns>
+		public static unsafe Session OuvrirSession(TypeSession typeSession)
+		{
+			void* session = null;
+			uint nResultat = Module1.OuvrirSession((DRASALIX_TYPE_SESSION) typeSession, &session);
+			if (nResultat != (uint) CodeRetour.ProgDRASALIX)
+				throw new APICNASException(nResultat);
+			return new Session(session, typeSession);
+		}
+
 		/// Le constructeur  de la classe permet d'initialiser les événements statiques
 		/// des cartes.
 		static GestionnaireCarte()
