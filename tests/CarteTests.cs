@@ -89,7 +89,7 @@ public class CarteTests
 		session.BloquerCarteAS(5);
 		Assert.Equal("bloquee 5", File.ReadAllText(Fichier("as/etat")));
 		session.DebloquerCarteAS("carte retrouvée");
-		Assert.Equal("debloquee carte retrouvée", File.ReadAllText(Fichier("as/etat"), Encoding.Default));
+		Assert.Equal(Encoding.Default.GetBytes("debloquee carte retrouvée"), File.ReadAllBytes(Fichier("as/etat")));
 		session.ActiverCarteAS();
 		Assert.Equal("active", File.ReadAllText(Fichier("as/etat")));
 		session.DebloquerPINAS();
