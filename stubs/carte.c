@@ -5,7 +5,8 @@
  *   $LECTEUR/ps/                      the professional's card
  * In a card's folder: "serie" (chip serial number in hex), "verrouille" (the token is locked),
  * the elementary files (a transparent file is a plain file, a record file a folder with one file
- * per record: 0, 1, ...), and what the card was told: "etat", "essais", "pin".
+ * per record: 0, 1, ...), "session" while a session is open on the card, and what the card
+ * was told: "etat", "essais", "pin".
  * Every call on a missing card but the status answers 0x6F00. Build: gcc -shared -fPIC -o libcarte.so carte.c
  */
 #include <stdio.h>
@@ -91,10 +92,22 @@ static unsigned serie(const char *carte, byte *sn, byte snLen)
 
 unsigned CHIFA_GetCardStatus(unsigned *status) { return statut("as", status); }
 unsigned SAM_GetCardStatus(unsigned *status) { return statut("ps", status); }
-unsigned CHIFA_OpenSession(const char *reader) { return verifier("as"); }
-unsigned SAM_OpenSession(const char *reader) { return verifier("ps"); }
-unsigned CHIFA_CloseSession(void) { return verifier("as"); }
-unsigned SAM_CloseSession(void) { return verifier("ps"); }
+/* "session" in the card's folder while a session is open on it */
+static unsigned session(const char *carte, int ouverte)
+{
+	char path[4096];
+	if (!chemin(path, carte, "session"))
+		return ERREUR;
+	if (ouverte)
+		return ecrire(path, "", 0);
+	unlink(path);
+	return OK;
+}
+
+unsigned CHIFA_OpenSession(const char *reader) { return session("as", 1); }
+unsigned SAM_OpenSession(const char *reader) { return session("ps", 1); }
+unsigned CHIFA_CloseSession(void) { return session("as", 0); }
+unsigned SAM_CloseSession(void) { return session("ps", 0); }
 unsigned CHIFA_GetChipSerialNumber(byte *sn, byte snLen) { return serie("as", sn, snLen); }
 unsigned SAM_GetChipSerialNumber(byte *sn, byte snLen) { return serie("ps", sn, snLen); }
 

@@ -76,7 +76,11 @@ public class CarteTests
 	[Fact]
 	public void Fermer_RendLeCodeDuLecteurQuandLaCarteEstRetiree()
 	{
+		using (GestionnaireCarte.OuvrirSession(TypeSession.PS))
+			Assert.True(File.Exists(Fichier("ps/session")));
+		Assert.False(File.Exists(Fichier("ps/session")));
 		GestionnaireCarte.OuvrirSession(TypeSession.PS).Fermer();
+		Assert.False(File.Exists(Fichier("ps/session")));
 		Session session = GestionnaireCarte.OuvrirSession(TypeSession.AS);
 		Directory.Delete(Fichier("as"), true);
 		Assert.Equal((CodeRetour) 0x6F00, Code(() => session.Fermer()));

@@ -81,8 +81,8 @@ namespace APICNAS
 	public unsafe class Session : System.IDisposable
 	{
 		/// <summary>
-		/// The pointer is kept as given and handed to every call. Dispose(bool) releases nothing,
-		/// so the session is closed only through Fermer.
+		/// The pointer is kept as given and handed to every call. Dispose(bool) closes the session
+		/// when Fermer has not, so a using block releases it.
 		/// </summary>
 		unsafe void* m_session;
 		TypeSession m_typeSession;
@@ -457,6 +457,9 @@ namespace APICNAS
 		/// Libère les ressources de la session.
 		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
 		{
+			// l'octet 4 de la session native vaut 1 tant qu'elle est ouverte ; Fermer le remet à 0
+			if (*((sbyte*) m_session + 4) != 0)
+				Module1.FermerSession(m_session);
 		}
 		
 		/// Destructeur de la classe.
