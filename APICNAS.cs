@@ -554,7 +554,7 @@ namespace APICNAS
 			// GestionnaireCarte. The EventForm instance is created before the value passed to both
 			// registrations is read.
 			EventForm.eventForm = new EventForm();
-			int wnd = Module1.ad;
+			int wnd = Module1.eventFormHandle;
 			// The PS side is subscribed to TokenVerrouille and the AS side to CarteRetiree. The
 			// return codes of both registrations are ignored.
 			Module1.EnregistrerAbonneTokenPS(wnd, (byte) TypeEvenementCarte.TokenVerrouille);

@@ -11,7 +11,7 @@ namespace APICNAS
 		/// Le constructeur crée la fenêtre et communique son handle au module.
 		public EventForm()
 		{
-			Module1.ad = Handle.ToInt32();
+			Module1.eventFormHandle = Handle.ToInt32();
 		}
 
 		/// Transmet l'événement à l'abonné de la carte concernée, s'il existe.

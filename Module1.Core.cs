@@ -11,7 +11,7 @@ internal partial class Module1
 	/// <summary>
 	/// Window handle of the event form, set by its constructor.
 	/// </summary>
-	internal static int ad;
+	internal static int eventFormHandle;
 
 	/// <summary>
 	/// Process-wide flag: the professional's PIN has been presented.
