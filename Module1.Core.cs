@@ -156,7 +156,7 @@ internal partial class Module1
 			cs = sessionPS;
 			*(int*)cs = 1;
 		}
-		*(sbyte*)((ulong)((long)cs + 4L)) = 1;
+		*((sbyte*)cs + 4) = 1;
 		*session = cs;
 		return 0U;
 	}
@@ -400,7 +400,7 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// The module's native part (not shipped): no public job reaches the callers of these.
+	/// The module's native part (not shipped): no public method reaches the callers of these.
 	/// </summary>
 	[DllImport("natif", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]

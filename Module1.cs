@@ -455,11 +455,10 @@ internal partial class Module1
 	{
 		// Empty or null label yields 2; a label whose type cannot be resolved yields 37; success
 		// yields 0.
-		bool flag = true;
 		if (label != null && *label != 0)
 		{
 			int result;
-			if (GetLabelType(label, type) != flag)
+			if (!GetLabelType(label, type))
 			{
 				result = 37;
 			}
@@ -478,12 +477,11 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe uint RecupererTypeDonnee(sbyte* label, DRASALIX_TYPE_DONNEE* type)
 	{
-		bool flag = true;
 		uint result;
 		if (label != null && *label != 0)
 		{
 			int num;
-			if (GetLabelType(label, type) != flag)
+			if (!GetLabelType(label, type))
 			{
 				num = 37;
 			}
@@ -561,7 +559,7 @@ internal partial class Module1
 		}
 		// Outer length is big-endian in bytes 2 and 3; for example 0x01 0x2C gives 300, so the
 		// children run from offset 4 to 304.
-		ushort length = (ushort)((uint)data[2] << 8 | data[3]);
+		ushort length = (ushort)(data[2] << 8 | data[3]);
 		ushort offset = 4;
 		int end = length + 4;
 		// The scan end is clamped to dataLen so a declared length larger than the buffer cannot
@@ -572,7 +570,7 @@ internal partial class Module1
 		}
 		if (4 < end)
 		{
-			byte tagHigh = (byte)((uint)tag >> 8);
+			byte tagHigh = (byte)(tag >> 8);
 			do
 			{
 				// Each child needs its own 4-byte header inside the scanned range; a trailing
@@ -585,7 +583,7 @@ internal partial class Module1
 				// Next child starts after this child's 4-byte header and its big-endian value
 				// length; for example a child at offset 4 with length 10 puts the next child at
 				// 18.
-				int next = offset + (int)((uint)(ushort)(entry[2] << 8) | entry[3]) + 4;
+				int next = offset + (entry[2] << 8 | entry[3]) + 4;
 				// Both tag bytes must match, high byte first, so tag 0x1F02 matches entry bytes
 				// 0x1F then 0x02.
 				if (entry[0] == tagHigh && entry[1] == (byte)tag)
@@ -621,16 +619,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool dontCacheEF(ushort efId)
 	{
-		int result;
-		if (efId == 33)
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return result != 0;
+		return efId == 33;
 	}
 
 	/// <summary>
@@ -687,25 +676,19 @@ internal partial class Module1
 
 	internal unsafe static void DeactivateSession(CardSession* cs)
 	{
-		bool pinVerified;
 		// Leaving a session of kind 1 clears the shared PTPinVerified flag, and the flag is kept
 		// for every other kind, so the verified state is tied to that session kind.
-		if (*(int*)cs != 1)
+		if (*(int*)cs == 1)
 		{
-			pinVerified = PTPinVerified;
-		}
-		else
-		{
-			pinVerified = false;
+			PTPinVerified = false;
 		}
 		// Resets the session in place: the int at offset 0, the three ints at 8, 12 and 16, and
 		// the byte at 4 are zeroed, so the struct must be at least 20 bytes.
-		PTPinVerified = pinVerified;
 		*(int*)cs = 0;
-		*(int*)((ulong)((long)cs + 8L)) = 0;
-		*(int*)((ulong)((long)cs + 12L)) = 0;
-		*(int*)((ulong)((long)cs + 16L)) = 0;
-		*(sbyte*)((ulong)((long)cs + 4L)) = 0;
+		*(int*)((byte*)cs + 8) = 0;
+		*(int*)((byte*)cs + 12) = 0;
+		*(int*)((byte*)cs + 16) = 0;
+		*((sbyte*)cs + 4) = 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -714,7 +697,7 @@ internal partial class Module1
 		// Accepts a record only when its declared big-endian length plus the 4-byte header equals
 		// dwLen exactly; for example length 12 requires dwLen 16. The caller must supply at least
 		// 4 bytes, since no length check precedes the reads.
-		return (short)(*(byte*)((ulong)((long)pbData + 2L)) << 8 | *(byte*)((ulong)((long)pbData + 3L))) + 4 == (int)dwLen;
+		return (short)(pbData[2] << 8 | pbData[3]) + 4 == (int)dwLen;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
