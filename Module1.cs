@@ -460,7 +460,7 @@ internal partial class Module1
 			int result;
 			if (!GetLabelType(label, type))
 			{
-				result = 37;
+				result = (int)APICNAS.CodeRetour.TypeDRASALIX;
 			}
 			else
 			{
@@ -468,7 +468,7 @@ internal partial class Module1
 			}
 			return (uint)result;
 		}
-		return 2U;
+		return (uint)APICNAS.CodeRetour.ParamNonDRASALIX;
 	}
 
 	/// <summary>
@@ -483,7 +483,7 @@ internal partial class Module1
 			int num;
 			if (!GetLabelType(label, type))
 			{
-				num = 37;
+				num = (int)APICNAS.CodeRetour.TypeDRASALIX;
 			}
 			else
 			{
@@ -493,7 +493,7 @@ internal partial class Module1
 		}
 		else
 		{
-			result = 2U;
+			result = (uint)APICNAS.CodeRetour.ParamNonDRASALIX;
 		}
 		return result;
 	}
