@@ -74,7 +74,7 @@ public class CarteTests
 	}
 
 	[Fact]
-	public void Fermer_RendLeCodeDuLecteurQuandLaCarteEstRetiree()
+	public void FermerEtDispose_FermentLaSessionEtRendentLeCodeDuLecteur()
 	{
 		using (GestionnaireCarte.OuvrirSession(TypeSession.PS))
 			Assert.True(File.Exists(Fichier("ps/session")));
